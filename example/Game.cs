@@ -80,8 +80,9 @@ public static class Game
             ("_Strength", ShaderPropertyType.Range), ("_Scanlines", ShaderPropertyType.Float))) { name = "Overlay Material" };
         overlay.material.SetFloat("_Strength", 0.6f);
         overlay.material.SetFloat("_Scanlines", 240f);
-        main.GetComponent<RenderTextureMain>().renderTexture = mainTexture;
-        main.GetComponent<RenderTextureMain>().overlayRawImage = overlay;
+        var renderTextureMain = main.GetComponent<RenderTextureMain>();
+        renderTextureMain.renderTexture = mainTexture;
+        renderTextureMain.overlayRawImage = overlay;
 
         var hud = Ui("HUD Canvas", null, 720, 405, typeof(Canvas), typeof(CanvasScaler), typeof(HUDCanvas));
         hud.GetComponent<Canvas>().renderMode = RenderMode.ScreenSpaceCamera;
@@ -125,9 +126,10 @@ public static class Game
     public static void StartLevel()
     {
         var hud = HUDCanvas.instance.transform;
-        var energy = Place(Ui("Energy", hud.Find("HUD/Game Hud"), 120, 30, typeof(SemiUI)), 0, 80, 30);
+        var gameHud = hud.Find("HUD/Game Hud");
+        var energy = Place(Ui("Energy", gameHud, 120, 30, typeof(SemiUI)), 0, 80, 30);
         energy.GetComponent<SemiUI>().animateTheEntireObject = true;
-        var haul = Place(Ui("Haul", hud.Find("HUD/Game Hud"), 120, 30, typeof(SemiUI)), 1, -80, -30);
+        var haul = Place(Ui("Haul", gameHud, 120, 30, typeof(SemiUI)), 1, -80, -30);
         haul.GetComponent<SemiUI>().textRectTransform = Place(Ui("Haul Text", haul, 100, 20), 1, -50, -10);
         var chat = Place(Ui("Chat", hud, 200, 30, typeof(SemiUI)), 0, 110, 60);
         chat.GetComponent<SemiUI>().animateTheEntireObject = true;
