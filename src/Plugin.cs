@@ -93,8 +93,8 @@ namespace RepoNativeUltrawide
                 // Objects without a valid scene are prefabs or assets, not live UI.
                 if (c == null || !c.gameObject.scene.IsValid()) continue; // skip scriptable-object/asset canvases
                 // The search starts at the parent, because GetComponentInParent on the canvas
-                // itself would always find that canvas.
-                if (c.transform.parent != null && c.transform.parent.GetComponentInParent<Canvas>() != null)
+                // itself would always find that canvas. Inactive parents count too, as they are dumped.
+                if (c.transform.parent != null && c.transform.parent.GetComponentInParent<Canvas>(true) != null)
                     continue; // only dump root canvases; nested ones are reached as descendants
                 sb.AppendLine($"########## CANVAS '{c.name}'  scene='{c.gameObject.scene.name}'  renderMode={c.renderMode}  sortingOrder={c.sortingOrder}");
                 DumpNode(c.transform, 0, sb);
@@ -305,7 +305,7 @@ namespace RepoNativeUltrawide
                 if (comp is UnityEngine.UI.CanvasScaler cs)
                     sb.Append($" {{CanvasScaler mode={cs.uiScaleMode} ref={V2(cs.referenceResolution)}" +
                               $" match={cs.matchWidthOrHeight:0.##} scaleFactor={cs.scaleFactor:0.##}}}");
-                else if (comp is Canvas c2 && c2.transform != t)
+                else if (comp is Canvas c2 && depth > 0)
                     sb.Append($" {{Canvas {c2.renderMode}}}"); // nested canvas child root
                 else if (comp is UnityEngine.UI.Image || comp is UnityEngine.UI.RawImage || comp is Canvas || comp is CanvasGroup)
                     sb.Append($" <{ct}>");

@@ -26,6 +26,11 @@ internal static class UltrawideHud
     static RectTransform _splash;      // the splash screen
     static Transform _tutorial;        // the tutorial UI
 
+    /// <summary>
+    /// The offset each SemiUI was given, so Restore can take it back and Apply give it again.
+    /// </summary>
+    readonly static Dictionary<SemiUI, Vector2> _hudOffsets = new Dictionary<SemiUI, Vector2>();
+
     static int _overlayRtBaseHeight;   // overlay height at 16:9, captured before resizing
     static int _overlayRtBaseWidth;    // overlay width at 16:9, captured before resizing
 
@@ -167,6 +172,9 @@ internal static class UltrawideHud
             SetWidthScaled(_tutorial.Find("Tutorial Text Container") as RectTransform, factor);
             SetWidthScaled(_tutorial.Find("Dummy Text Transform") as RectTransform, factor);
         }
+
+        // HUD elements whose offset Restore took back, or that was made for another aspect, get it again.
+        foreach (var ui in new List<SemiUI>(_hudOffsets.Keys)) OffsetHudElement(ui);
     }
 
     static void Restore()
@@ -175,6 +183,15 @@ internal static class UltrawideHud
         foreach (var kv in _originalSizes)
         {
             if (kv.Key != null) kv.Key.sizeDelta = kv.Value;
+        }
+
+        // Destroyed HUD elements compare equal to null and are skipped too.
+        foreach (var ui in new List<SemiUI>(_hudOffsets.Keys))
+        {
+            if (ui == null) continue;
+            ui.showPosition -= _hudOffsets[ui];
+            ui.hidePosition -= _hudOffsets[ui];
+            _hudOffsets[ui] = Vector2.zero;
         }
 
         // The main texture width is rebuilt by the game itself rather than from a stored value.
@@ -335,7 +352,10 @@ internal static class UltrawideHud
         float newX = (rt.anchorMin.x - 0.5f) * 2f * baseHalf;
         if (Mathf.Approximately(newX, 0f)) return;
 
-        var delta = new Vector2(newX, 0f);
+        // Only the difference to the offset already given is added, so repeated calls do not stack.
+        _hudOffsets.TryGetValue(ui, out Vector2 given);
+        var delta = new Vector2(newX, 0f) - given;
+        _hudOffsets[ui] = new Vector2(newX, 0f);
         // Applied to both positions so showing and hiding stay consistent.
         ui.showPosition += delta;
         ui.hidePosition += delta;

@@ -141,8 +141,8 @@ namespace UnityEngine
 
         public T[] GetComponents<T>() => gameObject.GetComponents<T>();
 
-        /// <summary>Looks on this object first, then up its parents.</summary>
-        public T GetComponentInParent<T>()
+        /// <summary>Looks on this object first, then up its parents; every object is active, so includeInactive changes nothing.</summary>
+        public T GetComponentInParent<T>(bool includeInactive = false)
         {
             for (var t = transform; t != null; t = t.parent)
             {
