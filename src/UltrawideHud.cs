@@ -11,7 +11,7 @@ internal static class UltrawideHud
     /// Width over height of a 16:9 screen; anything at or below this plus a small tolerance counts
     /// as not wide.
     /// </summary>
-    const float BaseAspect = 1.7777778f;
+    const float BaseAspect = 16f / 9f;
 
     static RectTransform _mainDisplay;  // the main render texture display
     static RawImage _overlayDisplay;   // the overlay render texture display

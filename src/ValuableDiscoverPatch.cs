@@ -6,7 +6,7 @@ namespace RepoNativeUltrawide;
 
 internal static class ValuableDiscoverPatch
 {
-    const float BaseAspect = 1.7777778f;
+    const float BaseAspect = 16f / 9f;
 
     /// <summary>
     /// Factor that stretches marker X positions and widths from the canvas aspect to the screen
