@@ -1,6 +1,4 @@
 using System;
-using System.Collections.Generic;
-using System.Reflection;
 using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Logging;
@@ -146,9 +144,8 @@ namespace RepoNativeUltrawide
                 foreach (var comp in cam.GetComponents<Component>())
                 {
                     if (comp == null) continue;
-                    var ct = comp.GetType();
                     if (comp is Transform || comp is Camera) continue;
-                    comps.Append(ct.Name).Append(' ');
+                    comps.Append(comp.GetType().Name).Append(' ');
                 }
                 if (comps.Length > 0) sb.AppendLine($"        components: {comps}");
             }
@@ -305,8 +302,8 @@ namespace RepoNativeUltrawide
                 if (comp is UnityEngine.UI.CanvasScaler cs)
                     sb.Append($" {{CanvasScaler mode={cs.uiScaleMode} ref={V2(cs.referenceResolution)}" +
                               $" match={cs.matchWidthOrHeight:0.##} scaleFactor={cs.scaleFactor:0.##}}}");
-                else if (comp is Canvas c2 && depth > 0)
-                    sb.Append($" {{Canvas {c2.renderMode}}}"); // nested canvas child root
+                else if (comp is Canvas canvas && depth > 0)
+                    sb.Append($" {{Canvas {canvas.renderMode}}}"); // nested canvas child root
                 else if (comp is UnityEngine.UI.Image || comp is UnityEngine.UI.RawImage || comp is Canvas || comp is CanvasGroup)
                     sb.Append($" <{ct}>");
                 else
