@@ -298,17 +298,14 @@ namespace RepoNativeUltrawide
             {
                 if (comp == null) continue;
                 if (comp is Transform) continue;
-                string ct = comp.GetType().Name;
                 if (comp is UnityEngine.UI.CanvasScaler cs)
                     sb.Append($" {{CanvasScaler mode={cs.uiScaleMode} ref={V2(cs.referenceResolution)}" +
                               $" match={cs.matchWidthOrHeight:0.##} scaleFactor={cs.scaleFactor:0.##}}}");
                 else if (comp is Canvas canvas && depth > 0)
                     sb.Append($" {{Canvas {canvas.renderMode}}}"); // nested canvas child root
-                else if (comp is UnityEngine.UI.Image || comp is UnityEngine.UI.RawImage || comp is Canvas || comp is CanvasGroup)
-                    sb.Append($" <{ct}>");
                 else
                     // print other components by name only (less noise)
-                    sb.Append($" <{ct}>");
+                    sb.Append($" <{comp.GetType().Name}>");
             }
             sb.AppendLine();
             // Recurses into inactive children too, so the whole hierarchy is dumped.
