@@ -19,16 +19,16 @@ internal static class ValuableDiscoverPatch
         float aspect = (float)Screen.width / Screen.height;
         if (aspect <= BaseAspect + 0.001f) return 1f;
 
-        var extents = ValuableDiscover.instance.canvasRect != null
+        var canvasSize = ValuableDiscover.instance.canvasRect != null
             ? ValuableDiscover.instance.canvasRect.sizeDelta
             : Vector2.zero;
 
         // A zero or negative canvas size would divide by zero or flip signs, so no scaling is
         // applied.
-        if (extents.x <= 0f || extents.y <= 0f) return 1f;
+        if (canvasSize.x <= 0f || canvasSize.y <= 0f) return 1f;
 
         // E.g. canvas 1920x1080 on a 2.3333 screen gives 1080 * 2.3333 / 1920 = 1.3125.
-        return extents.y * aspect / extents.x;
+        return canvasSize.y * aspect / canvasSize.x;
     }
 }
 
